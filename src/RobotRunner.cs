@@ -424,6 +424,7 @@ namespace UiPath.Executor
                     if (_wfApplication == null || !_wfRunning)
                         return;
 
+                    _cancelRequested = true;
                     // we don't need to wait for abort to be completed
                     _wfApplication.BeginCancel((ar) => { }, ExecutorManager.Instance.Id);
                 }
