@@ -20,7 +20,6 @@ namespace UiPath.Executor
             _wfApplication.Extensions.Add(_ctsStop);
 
             _startTime = DateTime.Now;
-            ExecutionTracing.TraceInformation(_projectName + " execution started");
             _keepAlive.Start();
             _wfRunning = true;
             _wfApplication.Run();

@@ -64,13 +64,16 @@ namespace Executor.Tests
                 // A soft stop leaves the workflow running.
                 service.Executor.OnStopInstance(false);
                 Assert.True(CaptureListener.WaitFor(() => CaptureListener.LineWith("RobotRunner.OnStopInstance") != null));
+                Thread.Sleep(200);
                 service.Executor.OnResumeJob();
                 Assert.True(paused.Wait(TimeSpan.FromSeconds(20)));
-                Assert.Contains(service.LogMessages, message => JObject.Parse(message).Value<string>("message") == "one");
+                var one = service.LogMessages.Select(JObject.Parse).Single(entry => entry.Value<string>("message") == "one");
+                Assert.Equal("ConsoleOutput", one.Value<string>("source"));
 
                 // A hard stop cancels what is left once the workflow goes on.
                 service.Executor.OnStopInstance(true);
                 Assert.True(CaptureListener.WaitFor(() => CaptureListener.Lines.Count(line => line == "RobotRunner.OnStopInstance") == 2));
+                Thread.Sleep(200);
                 service.Executor.OnResumeJob();
                 Assert.True(CaptureListener.WaitFor(() => CaptureListener.LineWith("RobotRunner.WFApplication_Completed") != null));
                 Assert.DoesNotContain(service.LogMessages, message => message.Contains("\"two\""));
