@@ -219,7 +219,6 @@ namespace UiPath.Executor
 
                 case System.Activities.Tracking.WorkflowInstanceStates.UnhandledException:
                 {
-                    StackMethods.TryPop(WorkflowFilePaths);
                     _executionInformationProvider.FileName = WorkflowFilePaths.Peek();
 
                     var unhandled = record as WorkflowInstanceUnhandledExceptionRecord;

@@ -62,6 +62,8 @@ namespace System.Activities.Tracking
         public const string Completed = "Completed";
         public const string Canceled = "Canceled";
         public const string UnhandledException = "UnhandledException";
+        public const string Terminated = "Terminated";
+        public const string Aborted = "Aborted";
     }
 
     /// <summary>

@@ -77,10 +77,12 @@ namespace System.Activities
                         ?? UnhandledExceptionAction.Terminate;
                     if (action == UnhandledExceptionAction.Abort)
                     {
+                        TrackInstance(WorkflowInstanceStates.Aborted);
                         Aborted?.Invoke(new WorkflowApplicationAbortedEventArgs(Id, fault.InnerException));
                         return;
                     }
                     state = action == UnhandledExceptionAction.Cancel ? ActivityInstanceState.Canceled : ActivityInstanceState.Faulted;
+                    TrackInstance(action == UnhandledExceptionAction.Cancel ? WorkflowInstanceStates.Canceled : WorkflowInstanceStates.Terminated);
                     termination = action == UnhandledExceptionAction.Terminate ? fault.InnerException : null;
                 }
             }
