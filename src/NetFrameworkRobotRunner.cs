@@ -50,7 +50,7 @@ namespace UiPath.Executor
             StartScreenCapture();
             // Background priority lets pending UI work run first; the window is shown only after
             // the base run returns.
-            await Dispatcher.InvokeAsync(async () =>
+            await await Dispatcher.InvokeAsync(async () =>
             {
                 await base.RunWorkflow();
                 ShowWindow();
