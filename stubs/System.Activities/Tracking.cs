@@ -63,7 +63,6 @@ namespace System.Activities.Tracking
         public const string Canceled = "Canceled";
         public const string UnhandledException = "UnhandledException";
         public const string Terminated = "Terminated";
-        public const string Aborted = "Aborted";
     }
 
     /// <summary>

@@ -77,7 +77,6 @@ namespace System.Activities
                         ?? UnhandledExceptionAction.Terminate;
                     if (action == UnhandledExceptionAction.Abort)
                     {
-                        TrackInstance(WorkflowInstanceStates.Aborted);
                         Aborted?.Invoke(new WorkflowApplicationAbortedEventArgs(Id, fault.InnerException));
                         return;
                     }
