@@ -56,7 +56,7 @@ namespace UiPath.Executor
                 ActivityStateQuery query = new ActivityStateQuery
                 {
                     ActivityName = "*",
-                    States = { System.Activities.Tracking.ActivityStates.Executing, System.Activities.Tracking.ActivityStates.Closed, System.Activities.Tracking.ActivityStates.Canceled, System.Activities.Tracking.ActivityStates.Faulted },
+                    States = { ActivityStates.Executing, ActivityStates.Closed, ActivityStates.Canceled, ActivityStates.Faulted },
                     Arguments = { "*" }
                 };
 
@@ -194,8 +194,8 @@ namespace UiPath.Executor
 
             switch (record.State)
             {
-                case System.Activities.Tracking.WorkflowInstanceStates.Started:
-                case System.Activities.Tracking.WorkflowInstanceStates.Unsuspended:
+                case WorkflowInstanceStates.Started:
+                case WorkflowInstanceStates.Unsuspended:
                 {
                     WorkflowFilePaths.Push(record.WorkflowDefinitionIdentity.Name);
                     _executionInformationProvider.FileName = record.WorkflowDefinitionIdentity.Name;
@@ -203,11 +203,11 @@ namespace UiPath.Executor
                     break;
                 }
 
-                case System.Activities.Tracking.WorkflowInstanceStates.Aborted:
-                case System.Activities.Tracking.WorkflowInstanceStates.Canceled:
-                case System.Activities.Tracking.WorkflowInstanceStates.Completed:
-                case System.Activities.Tracking.WorkflowInstanceStates.Suspended:
-                case System.Activities.Tracking.WorkflowInstanceStates.Terminated:
+                case WorkflowInstanceStates.Aborted:
+                case WorkflowInstanceStates.Canceled:
+                case WorkflowInstanceStates.Completed:
+                case WorkflowInstanceStates.Suspended:
+                case WorkflowInstanceStates.Terminated:
                 {
                     // After the pop, Peek reads the enclosing workflow's file, so the stack has to
                     // hold one more entry than the number of instances that are still open.
@@ -217,7 +217,7 @@ namespace UiPath.Executor
                     break;
                 }
 
-                case System.Activities.Tracking.WorkflowInstanceStates.UnhandledException:
+                case WorkflowInstanceStates.UnhandledException:
                 {
                     _executionInformationProvider.FileName = WorkflowFilePaths.Peek();
 
@@ -267,7 +267,7 @@ namespace UiPath.Executor
             // extra-information provider adds activity details to this entry and to no other.
             if (LogTrackingEvents)
             {
-                ActivityInfoProvider.ActivityInfo = new ActivityInfo(record as ActivityStateRecord, variables, arguments);
+                ActivityInfoProvider.ActivityInfo = new ActivityInfo(record, variables, arguments);
                 RobotRunner.Instance.ExecutionTracing.WriteObject(ActivityInfoProvider.ActivityInfo.ToString());
                 ActivityInfoProvider.ActivityInfo = null;
             }
@@ -302,7 +302,7 @@ namespace UiPath.Executor
             {
                 // The pop assumes a matching Executing record was pushed earlier; a Closed,
                 // Canceled or Faulted record with nothing pushed would empty the stack and throw.
-                if (record.State == ActivityStates.Executing.ToString())
+                if (record.State == ActivityStates.Executing)
                     _excludedTrackingContext.Push(record.Activity.InstanceId);
                 else
                     // remove
