@@ -296,8 +296,7 @@ namespace UiPath.Executor
 
             if (_startTime != default(DateTime))
             {
-                var seconds = (int)(DateTime.Now - _startTime).TotalSeconds;
-                ExecutionSpecificData.ExecutionTimeSeconds = seconds;
+                ExecutionSpecificData.ExecutionTimeSeconds = (int)(DateTime.Now - _startTime).TotalSeconds;
                 Instance.ExecutionTracing.TraceInformation(_projectName + " execution ended");
             }
 
@@ -357,7 +356,7 @@ namespace UiPath.Executor
                 // process exit code.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    System.Windows.Application.Current.Shutdown((int)exitCode);
+                    Application.Current.Shutdown((int)exitCode);
                 });
             }
             catch
